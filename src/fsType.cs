@@ -1,0 +1,12 @@
+namespace Robosync
+{
+    public enum fsType
+    {
+        File,
+        Directory,
+        /// <summary>
+        /// Used when an entry is neither a file nor a directory.
+        /// </summary>
+        Unknow,
+    }
+}
