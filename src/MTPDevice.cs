@@ -31,7 +31,7 @@ namespace Robosync
                 }
                 else if (!instance.device.IsConnected)
                 {
-                    instance.device.Connect(MediaDeviceAccess.Read, MediaDeviceShare.None, false);
+                    instance.device.Connect(MediaDeviceAccess.GenericRead, MediaDeviceShare.Default, false);
                 }
                 return instance;
             }
@@ -63,7 +63,7 @@ namespace Robosync
                 if (instance != null && !instance.disposed && instance.deviceName == desiredDeviceName)
                 {
                     if (!instance.device.IsConnected)
-                        instance.device.Connect(MediaDeviceAccess.Read, MediaDeviceShare.None, false);
+                        instance.device.Connect(MediaDeviceAccess.GenericRead, MediaDeviceShare.Default, false);
                     return instance;
                 }
 
@@ -130,7 +130,7 @@ namespace Robosync
             deviceName = device.FriendlyName;
             Logger.Info("Found telefon " + device.FriendlyName);
 
-            device.Connect(MediaDeviceAccess.Read, MediaDeviceShare.None, false);
+            device.Connect(MediaDeviceAccess.GenericRead, MediaDeviceShare.Default, false);
         }
 
         private MTPDevice(string phoneName)
@@ -159,7 +159,7 @@ namespace Robosync
 
             try
             {
-                device.Connect(MediaDeviceAccess.Read, MediaDeviceShare.None, false);
+                device.Connect(MediaDeviceAccess.GenericRead, MediaDeviceShare.Default, false);
             }
             catch (Exception e)
             {
