@@ -674,10 +674,11 @@ namespace Robosync
                 src.Add(si);
             }
             // If wiTask.txID is empty, this is user wish to creat new task.
+            SyncTask task;
             if (wiTask.txID.Text == "")
             {
                 int id = GetNextTaskID();
-                SyncTask task = new SyncTask(id, wiTask.txName.Text,
+                task = new SyncTask(id, wiTask.txName.Text,
                     src, wiTask.txDest.Text,
                     ((bool)wiTask.rbModeBackup.IsChecked), wiTask.txXDir.Text, wiTask.txXFile.Text,
                     wiTask.cbLoglevel.Text);
@@ -687,14 +688,10 @@ namespace Robosync
             else
             {
                 // user wish to change existing task
-                SyncTask task = config.Task[wiMain.grTasks.SelectedIndex];
+                task = config.Task[wiMain.grTasks.SelectedIndex];
                 task.Name = wiTask.txName.Text;
                 task.Source = src;
                 task.Destination = wiTask.txDest.Text;
-                task.AuthUser = SecureTools.Encrypt(wiTask.txUsername.Text, WindowsIdentity.GetCurrent().User.ToString());
-                task.AuthPwd = SecureTools.Encrypt(wiTask.txPwd.Text, WindowsIdentity.GetCurrent().User.ToString());
-                task.AuthUserPlain = wiTask.txUsername.Text;
-                task.AuthPwdPlain = wiTask.txPwd.Text;
                 task.CreateStructur = (bool)wiTask.rbModeBackup.IsChecked;
                 task.XDir = wiTask.txXDir.Text;
                 task.XFile = wiTask.txXFile.Text;
@@ -702,6 +699,11 @@ namespace Robosync
                 task.Loglevel = wiTask.cbLoglevel.Text;
                 Logger.Info("Save task ID " + task.ID.ToString());
             }
+            // credentials for network share, for a new task as for a changed one
+            task.AuthUser = SecureTools.Encrypt(wiTask.txUsername.Text, WindowsIdentity.GetCurrent().User.ToString());
+            task.AuthPwd = SecureTools.Encrypt(wiTask.txPwd.Text, WindowsIdentity.GetCurrent().User.ToString());
+            task.AuthUserPlain = wiTask.txUsername.Text;
+            task.AuthPwdPlain = wiTask.txPwd.Text;
             SaveConfig();
             wiMain.grTasks.Items.Refresh();
             wiTask.Hide();

@@ -495,7 +495,8 @@ namespace Robosync
             syncSource = sources[0];
 
 
-            if(catalog.isSmartphone)
+            // A new task has no catalog yet, so its phone sources tell it as well.
+            if(catalog.isSmartphone || sources[0].StartsWith(Catalog.MTP_PREFIX))
             {
                 // The device is kept in a field because the later copy step and path building both
                 // depend on it.
@@ -667,9 +668,12 @@ namespace Robosync
             {
                 try
                 {
-                    // A stop request thrown deeper is also caught here, so only the check at the
-                    // next folder entry stops the walk.
                     length += PrepareIOFolder(dir, reDir, reFile, catalog);
+                }
+                catch(InvalidOperationException)
+                {
+                    // A stop request goes up to ExecuteTasks before anything is deleted.
+                    throw;
                 }
                 catch(Exception)
                 {
@@ -786,8 +790,12 @@ namespace Robosync
             {
                 try
                 {
-                    // A stop request thrown deeper is caught here, as in PrepareIOFolder.
                     length += PrepareMDFolder(folder, reDir, reFile, catalog);
+                }
+                catch(InvalidOperationException)
+                {
+                    // A stop request goes up, as in PrepareIOFolder.
+                    throw;
                 }
                 catch(Exception)
                 {
@@ -1197,7 +1205,11 @@ namespace Robosync
 
             try
             {
-                mdDevice.SaveCopyFile(from, to);
+                if(mdDevice.SaveCopyFile(from, to) > 0)
+                {
+                    Logger.Error("Failed copy file " + from + ".");
+                    return 1;
+                }
                 Logger.Debug("Ok copy file " + from);
             }
             catch (Exception e)
