@@ -147,6 +147,7 @@ namespace Robosync
                 Logger.Info("End restore successfuly");
                 UpdateTaskStatus("End restore successfuly");
             }
+            isRunning = false;
 
             // Application to ready state.
             Application.Current.Dispatcher.BeginInvoke(actSwitchUIAfterRestore);

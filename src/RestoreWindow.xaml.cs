@@ -74,6 +74,9 @@ namespace Robosync
 				return false;
 			}
 
+			// The window is reused, so the previous tree and choice go first.
+			treeView.Items.Clear();
+			lbSources.Items.Clear();
 			treeRoot = BuildTree(reCatalog.GetAllItems());
 			treeView.Items.Add(treeRoot);
 
@@ -140,8 +143,8 @@ namespace Robosync
 
 		private void OnTreeNodeChanged(object sender, NodeChangedEventArgs e)
 		{
-			// Strips the root prefix, so "Backup\html\css" becomes "html\css".
-			var input = e.FullPath.Replace(RootNodeName + "\\", "");
+			// Strips the leading root prefix only, so "Backup\html\css" becomes "html\css".
+			var input = e.FullPath.Substring(RootNodeName.Length + 1);
 
 			if (e.isSelected == null || e.isSelected == false)
 			{

@@ -55,8 +55,8 @@ namespace Robosync
             //Просмотр всех найденных файлов для восстановления, создание путей и копирование
             Manager.UpdateTaskStatus("Restoring folders");
 
-            // All folders are created in a first pass so that every file copy in the second pass
-            // finds its parent folder present.
+            // The listed folders are created in a first pass; a file whose folder is not listed
+            // gets it created by SafeRestoreFile.
             foreach (CatalogItem ci in reAll)
             {
                 if (ci.fstype == fsType.Directory)
@@ -979,6 +979,7 @@ namespace Robosync
 
             try
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
                 File.Copy(from, to, overwrite);
                 Logger.Debug("Ok restore file " + to);
                 return 0;
