@@ -101,7 +101,7 @@ namespace Robosync
             try {
                 conNetShare = ConnectToShare(syncTask);
             } catch {
-                SetEndBackup();
+                Application.Current.Dispatcher.BeginInvoke(actSwitchUIAfterRestore);
                 return;
             }
 
@@ -734,6 +734,10 @@ namespace Robosync
                 src, wiTask.txDest.Text,
                 ((bool)wiTask.rbModeBackup.IsChecked), wiTask.txXDir.Text, wiTask.txXFile.Text,
                 wiTask.cbLoglevel.Text);
+            newTask.AuthUser = SecureTools.Encrypt(wiTask.txUsername.Text, WindowsIdentity.GetCurrent().User.ToString());
+            newTask.AuthPwd = SecureTools.Encrypt(wiTask.txPwd.Text, WindowsIdentity.GetCurrent().User.ToString());
+            newTask.AuthUserPlain = wiTask.txUsername.Text;
+            newTask.AuthPwdPlain = wiTask.txPwd.Text;
 
             config.Task.Add(newTask);
             SaveTask();     // Save config, refresh Result-Last-Result-Status and mute window
