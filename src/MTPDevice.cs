@@ -130,7 +130,8 @@ namespace Robosync
             deviceName = device.FriendlyName;
             Logger.Info("Found telefon " + device.FriendlyName);
 
-            device.Connect(MediaDeviceAccess.GenericRead, MediaDeviceShare.Default, false);
+            try { device.Connect(MediaDeviceAccess.GenericRead, MediaDeviceShare.Default, false); }
+            catch { Dispose(); throw; }
         }
 
         private MTPDevice(string phoneName)
@@ -163,6 +164,7 @@ namespace Robosync
             }
             catch (Exception e)
             {
+                Dispose();
                 throw new MTPDeviceException("Cannot connect to '" + phoneName + "'. Access may be locked. " + e.Message);
             }
 
@@ -174,11 +176,11 @@ namespace Robosync
                 if (storage == null || !storage.Any())
                     throw new MTPDeviceException("Phone '" + phoneName + "' is locked. No accessible storage found.");
             }
-            catch (MTPDeviceException) { throw; }
+            catch (MTPDeviceException) { Dispose(); throw; }
             catch (Exception e)
             {
-                // Disconnects before throwing so the failed device is not left connected.
-                device.Disconnect();
+                // Disconnects and releases the device before throwing, since no instance keeps it.
+                Dispose();
                 throw new MTPDeviceException("Phone '" + phoneName + "' is locked or access denied. " + e.Message);
             }
         }

@@ -109,6 +109,8 @@ namespace Robosync
             List<CatalogItem> catalogItems = new List<CatalogItem>();
             foreach(string item in reTask.reList)
                 catalogItems.AddRange(reCatalog.GetSubitemsReqursive(item));
+            // A checked folder is listed with its checked children, so each item is taken once.
+            catalogItems = catalogItems.Distinct().ToList();
 
             isRunning = true;
             isStopping = false;
@@ -530,7 +532,7 @@ namespace Robosync
             float sizeNew = ((float)sizeReady / (float)sizeAll) * 100;
             // set just new if value changed
             if (sizeNew.ToString("n2") != sizeReadyPercent.ToString("n2"))
-                UpdateTaskStatus("Copy ready " + sizeReadyPercent.ToString("n2") + "%");
+                UpdateTaskStatus("Copy ready " + sizeNew.ToString("n2") + "%");
             sizeReadyPercent = sizeNew;
         }
 

@@ -822,8 +822,8 @@ namespace Robosync
                 sourcePath = string.Join("\\", sourcePath.Split('\\').Skip(1));
             }
 
-            //Команда TrimEnd() не отрабатывает пока что, настройки сохраняются со слешем на конце.
-            destPath.TrimEnd(Catalog.FS_SPR.ToCharArray());
+            //Настройки сохраняются со слешем на конце, он обрезается.
+            destPath = destPath.TrimEnd(Catalog.FS_SPR.ToCharArray());
 
             // Backup mode keeps the full source path under the destination with colons removed;
             // sync mode keeps only the part below the sync root.
@@ -836,8 +836,9 @@ namespace Robosync
             else //if type Sync
             {
                 // e.g. sync root C:\Data, source C:\Data\x\a.txt and destination D:\Mirror gives
-                // D:\Mirror\x\a.txt. The source must start with syncSource or the result is wrong.
-                destPath = destPath + sourcePath.Remove(0, syncSource.Length);
+                // D:\Mirror\x\a.txt. The source must start with syncSource or the result is wrong;
+                // for a device path the sync root loses its first segment too.
+                destPath = destPath + sourcePath.Remove(0, syncSource.Length - (mdDevice != null ? syncSource.IndexOf('\\') + 1 : 0));
             }
 
             return destPath;
@@ -1145,7 +1146,7 @@ namespace Robosync
             FileInfo fi = new FileInfo(from);
             // The limit is 4294967296 bytes, which is 4 GiB. Larger files are skipped on FAT32 and
             // the skip is counted as success, so the sync reports no error for them.
-            if(destFs == "FAT32" && fi.Length > 4294967296) //4Gb
+            if(destFs == "FAT32" && fi.Exists && fi.Length > 4294967296) //4Gb
             {
                 Logger.Warn("File copy skip " + from + ". Size exceed max allowed size 4GB on FAT32.");
                 return 0;

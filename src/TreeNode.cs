@@ -33,7 +33,7 @@ namespace Robosync
                 OnPropertyChanged(nameof(IsChecked));
 
                 foreach (var child in Children)
-                    child.SetIsChecked(false);
+                    child.SetIsChecked(value);
 
                 // The parent is recomputed before this node raises NodeChanged, so listeners see
                 // the ancestors' events first.
@@ -65,7 +65,7 @@ namespace Robosync
 
             bool? newState;
             if (Children.All(c => c.IsChecked == true))
-                newState = null;
+                newState = true;
             else if (Children.All(c => c.IsChecked == false))
                 newState = false;
             else

@@ -46,7 +46,7 @@ namespace Robosync
 
 		public void ReadLogFile(string pathToLogfile)
 		{
-			if (_logReader == null)
+			if (_logReader == null || _logStream.Name != Path.GetFullPath(pathToLogfile))
 			{
 				_logReader = OpenLogfile(pathToLogfile);
 			}

@@ -46,7 +46,7 @@ public class NodeTests
     }
 
     [Fact]
-    public void TreeNodeReportsPathAndStateAndCheckingAFolderUnchecksItsChildren()
+    public void TreeNodeReportsPathAndStateAndCheckingAFolderChecksItsChildren()
     {
         var root = new TreeNode { Name = "Backup" };
         var events = new List<(string, bool?)>();
@@ -57,15 +57,21 @@ public class NodeTests
             parent.Children.Add(node);
             return node;
         }
-        TreeNode data = Add(Add(root, "C:"), "Data"), file = Add(data, "a.txt");
+        TreeNode data = Add(Add(root, "C:"), "Data"), file = Add(data, "a.txt"), other = Add(data, "b.txt");
 
         file.IsChecked = true;
         Assert.Contains((@"Backup\C:\Data\a.txt", (bool?)true), events);
+        Assert.Null(data.IsChecked);
 
+        other.IsChecked = true;
+        Assert.True(data.IsChecked);
+
+        data.IsChecked = false;
+        Assert.False(file.IsChecked);
         events.Clear();
         data.IsChecked = true;
-        Assert.False(file.IsChecked);
-        Assert.Equal((@"Backup\C:\Data\a.txt", (bool?)false), events[0]);
+        Assert.True(file.IsChecked);
+        Assert.Equal((@"Backup\C:\Data\a.txt", (bool?)true), events[0]);
         Assert.Equal((@"Backup\C:\Data", (bool?)true), events[events.Count - 1]);
     }
 }
