@@ -17,7 +17,7 @@ namespace Robosync
     /// </summary>
     public class CatalogItem
     {
-        public string fullPatch;
+        public string fullPath;
         public fsType fstype;
         public string tscreate;
         public string tschange;
@@ -27,7 +27,7 @@ namespace Robosync
 
         public CatalogItem(FileInfo fi, operationType operation)
         {
-            fullPatch = fi.FullName;
+            fullPath = fi.FullName;
             fstype = fsType.File;
             tscreate = fi.CreationTime.ToString("G");
             tschange = fi.LastWriteTime.ToString("G");
@@ -36,7 +36,7 @@ namespace Robosync
         }
         public CatalogItem(DirectoryInfo di, operationType operation)
         {
-            fullPatch = di.FullName;
+            fullPath = di.FullName;
             fstype = fsType.Directory;
             tscreate = di.CreationTime.ToString("G");
             tschange = di.LastWriteTime.ToString("G");
@@ -50,7 +50,7 @@ namespace Robosync
         /// </summary>
         public CatalogItem(string ofpath, string type, string create, string change, string length, string uuid, operationType optype)
         {
-            this.fullPatch = ofpath;
+            this.fullPath = ofpath;
             this.length = 0;
             if (type == fsType.File.ToString())
             {
@@ -78,7 +78,7 @@ namespace Robosync
         /// </summary>
         public CatalogItem(MediaDirectoryInfo mdFolder)
         {
-            this.fullPatch = mdFolder.FullName;
+            this.fullPath = mdFolder.FullName;
             fstype = fsType.Directory;
             tschange = "0";
             tscreate = "0";
@@ -88,7 +88,7 @@ namespace Robosync
         }
         public CatalogItem(MediaFileInfo mdFile)
         {
-            this.fullPatch = mdFile.FullName;
+            this.fullPath = mdFile.FullName;
             this.fstype = fsType.File;
             this.tschange = "0";
             this.tscreate = "0";
@@ -172,7 +172,7 @@ namespace Robosync
         {
             // Field order must match the parser in the Catalog constructor: path, type, create,
             // change, length, uuid.
-            return fullPatch + Catalog.CSV_SPR + fstype + Catalog.CSV_SPR + tscreate + Catalog.CSV_SPR + tschange + Catalog.CSV_SPR + length + Catalog.CSV_SPR + uuid;
+            return fullPath + Catalog.CSV_SPR + fstype + Catalog.CSV_SPR + tscreate + Catalog.CSV_SPR + tschange + Catalog.CSV_SPR + length + Catalog.CSV_SPR + uuid;
         }
     }
 
@@ -311,8 +311,8 @@ namespace Robosync
             itemtodelete.optype = operationType.Delete; // mark Item for delete, because removed from new version backup
             if (itemtodelete.fstype != fsType.Directory) return;
             // it is folder, should be deleted all nested files and folders
-			string prefix = itemtodelete.fullPatch + FS_SPR;
-            List<CatalogItem> nested = this.db.FindAll(item => item.fullPatch.StartsWith(prefix));
+			string prefix = itemtodelete.fullPath + FS_SPR;
+            List<CatalogItem> nested = this.db.FindAll(item => item.fullPath.StartsWith(prefix));
             foreach (CatalogItem ci in nested)
             {
                 ci.optype = operationType.Deleted; // mark Item as deleted
@@ -325,7 +325,7 @@ namespace Robosync
         {
             // Exact, case sensitive match on the stored path; returns the first hit if duplicates
             // exist.
-            return this.db.Find(item => item.fullPatch.Equals(fullname));
+            return this.db.Find(item => item.fullPath.Equals(fullname));
         }
         public List<CatalogItem> FilterAll(fsType type, operationType operation)
         {
@@ -355,7 +355,7 @@ namespace Robosync
                 }
             }
             parentPath += FS_SPR;
-            return this.db.FindAll(item => item.fullPatch.StartsWith(parentPath));
+            return this.db.FindAll(item => item.fullPath.StartsWith(parentPath));
         }
         
         public IEnumerable<CatalogItem> GetAllItems()

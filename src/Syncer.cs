@@ -62,7 +62,7 @@ namespace Robosync
                 if (ci.fstype == fsType.Directory)
                 {
                     // With an empty reDest the folder is recreated at its original catalog path.
-                    restoreErrorsCount += SafeRestoreFolder(BuildPathRestoreTo(ci.fullPatch, reTask));
+                    restoreErrorsCount += SafeRestoreFolder(BuildPathRestoreTo(ci.fullPath, reTask));
                 }
                 
                 if (Manager.isStopping)
@@ -78,7 +78,7 @@ namespace Robosync
                 {
                     // Source is built from the backup root and target from reDest, so both follow
                     // the same backup or sync layout rule.
-                    restoreErrorsCount += SafeRestoreFile(BuildPathRestoreFrom(ci.fullPatch, reTask), BuildPathRestoreTo(ci.fullPatch, reTask), reTask.reReplace);
+                    restoreErrorsCount += SafeRestoreFile(BuildPathRestoreFrom(ci.fullPath, reTask), BuildPathRestoreTo(ci.fullPath, reTask), reTask.reReplace);
                     // Progress advances by the file size in bytes even when the copy was skipped
                     // or failed.
                     Manager.UpdateSyncStatus(ci.length);                    
@@ -131,7 +131,7 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     if (SafeDeleteFile(destPath) > 0)
                     {
@@ -174,7 +174,7 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     if (SafeDeleteDir(destPath) > 0)
                     {
@@ -213,7 +213,7 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     if (SafeCreateDir(destPath) > 0)
                     {
@@ -253,11 +253,11 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     // destFs lets SafeCopyFile skip files too large for FAT32; such skips are not
                     // counted as errors.
-                    if (SafeCopyFile(ci.fullPatch, destPath, destFs) > 0)
+                    if (SafeCopyFile(ci.fullPath, destPath, destFs) > 0)
                     {
                         ci.SetOperationFailed();
                         SyncErrorsCount++;
@@ -298,9 +298,9 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
-                    if (SafeCopyFile(ci.fullPatch, destPath, destFs) > 0)
+                    if (SafeCopyFile(ci.fullPath, destPath, destFs) > 0)
                     {
                         ci.SetOperationFailed();
                         SyncErrorsCount++;
@@ -357,7 +357,7 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     if (SafeDeleteFile(destPath) > 0)
                     {
@@ -380,7 +380,7 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     if (SafeDeleteDir(destPath) > 0)
                     {
@@ -404,7 +404,7 @@ namespace Robosync
 
                 foreach (CatalogItem ci in cicValue)
                 {
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     if (SafeCreateDir(destPath) > 0)
                     {
@@ -430,11 +430,11 @@ namespace Robosync
                 foreach (CatalogItem ci in cicValue)
                 {
 
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
                     // Copies from the phone through the device opened in PrepareSync, so
                     // PrepareSync must run first on the same instance.
-                    if (SafeCopyMTPFile(ci.fullPatch, destPath) > 0)
+                    if (SafeCopyMTPFile(ci.fullPath, destPath) > 0)
                     {
                         ci.SetOperationFailed();
                         SyncErrorsCount++;
@@ -462,9 +462,9 @@ namespace Robosync
                 foreach (CatalogItem ci in cicValue)
                 {
 
-                    destPath = BuildPathToBackup(ci.fullPatch, dest);
+                    destPath = BuildPathToBackup(ci.fullPath, dest);
 
-                    if (SafeCopyMTPFile(ci.fullPatch, destPath) > 0)
+                    if (SafeCopyMTPFile(ci.fullPath, destPath) > 0)
                     {
                         ci.SetOperationFailed();
                         SyncErrorsCount++;

@@ -85,7 +85,7 @@ namespace Robosync
 				logBox.ScrollIntoView(logBox.Items[logBox.Items.Count - 1]);
 		}
 
-		StreamReader OpenLogfile(string pahtToLogFile)
+		StreamReader OpenLogfile(string pathToLogFile)
 		{
 			_logReader?.Close();
 			_logStream?.Close();
@@ -93,7 +93,7 @@ namespace Robosync
 			_logStream?.Dispose();
 			// Sharing read, write and delete lets the logger keep writing to the file, and
 			// replacing it, while it is open here.
-			_logStream = new FileStream(pahtToLogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+			_logStream = new FileStream(pathToLogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
 			_lastPos = 0L;
 			return new StreamReader(_logStream);
 		}

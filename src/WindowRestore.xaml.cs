@@ -114,7 +114,7 @@ namespace Robosync
 
 			foreach (CatalogItem item in allItems)
 			{
-				string[] parts = item.fullPatch.Split('\\'); // z.B. html, assets, css, style.css
+				string[] parts = item.fullPath.Split('\\'); // z.B. html, assets, css, style.css
 
 				TreeNode current = Root;
 				foreach (string part in parts)

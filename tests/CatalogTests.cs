@@ -34,7 +34,7 @@ public class CatalogTests : IDisposable
 
     private static string[] Paths(IEnumerable<CatalogItem> items)
     {
-        return items.Select(item => item.fullPatch).OrderBy(p => p, StringComparer.Ordinal).ToArray();
+        return items.Select(item => item.fullPath).OrderBy(p => p, StringComparer.Ordinal).ToArray();
     }
 
     [Fact]
