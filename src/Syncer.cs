@@ -114,12 +114,11 @@ namespace Robosync
 
             List<CatalogItem> cicValue = null;
 
-            // ss marks the start of the current 1000-item batch, tt is its length in seconds, t
-            // counts items in the batch and kr the running total for debug timing.
-            long ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            long tt = 0;
-            int t = 0;
-            int kr = 0;
+            // Debug timing: the current 1000-item batch and the running total of items done.
+            long batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            long batchSeconds = 0;
+            int batchCount = 0;
+            int doneCount = 0;
 
             // Files are deleted before folders, and both before creation and copying, so a name
             // that changed from file to folder or back is free before it is reused.
@@ -147,22 +146,22 @@ namespace Robosync
                     }
 
                     // Every 1000 items one debug line logs the running total and the seconds spent
-                    // on that batch; e.g. after 3000 items kr is 3000.
-                    if (++t >= 1000)
+                    // on that batch; e.g. after 3000 items doneCount is 3000.
+                    if (++batchCount >= 1000)
                     {
-                        kr += t;
-                        t = 0;
-                        tt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ss;
-                        ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        Logger.Debug($"Delete {kr} not existing files. Take {tt} sec.");
+                        doneCount += batchCount;
+                        batchCount = 0;
+                        batchSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - batchStart;
+                        batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        Logger.Debug($"Delete {doneCount} not existing files. Take {batchSeconds} sec.");
                     }
                 }
             }
 
-            ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            tt = 0;
-            t = 0;
-            kr = 0;
+            batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            batchSeconds = 0;
+            batchCount = 0;
+            doneCount = 0;
 
             // Folder deletion is recursive, so folders go after files; a file already removed with
             // its parent is only logged as not found.
@@ -187,22 +186,22 @@ namespace Robosync
                         throw new InvalidOperationException("Syncronisation is stoped.");
                     }
 
-                    if (++t >= 1000)
+                    if (++batchCount >= 1000)
                     {
-                        kr += t;
-                        t = 0;
-                        tt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ss;
-                        ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        Logger.Debug($"Deleted {kr} not existing folders. Take {tt} sec.");
+                        doneCount += batchCount;
+                        batchCount = 0;
+                        batchSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - batchStart;
+                        batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        Logger.Debug($"Deleted {doneCount} not existing folders. Take {batchSeconds} sec.");
                     }
                 }
             }
 
 
-            ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            tt = 0;
-            t = 0;
-            kr = 0;
+            batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            batchSeconds = 0;
+            batchCount = 0;
+            doneCount = 0;
 
             //Создание каталогов для копирования данных
             cicValue = catalog.FilterAll(fsType.Directory, operationType.Add);
@@ -225,13 +224,13 @@ namespace Robosync
                     {
                         throw new InvalidOperationException("Syncronisation is stoped.");
                     }
-                    if (++t >= 1000)
+                    if (++batchCount >= 1000)
                     {
-                        kr += t;
-                        t = 0;
-                        tt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ss;
-                        ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        Logger.Debug($"Create {kr} new folders. Take {tt} sec.");
+                        doneCount += batchCount;
+                        batchCount = 0;
+                        batchSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - batchStart;
+                        batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        Logger.Debug($"Create {doneCount} new folders. Take {batchSeconds} sec.");
                     }
 
 
@@ -240,10 +239,10 @@ namespace Robosync
             }
 
 
-            ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            tt = 0;
-            t = 0;
-            kr = 0;
+            batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            batchSeconds = 0;
+            batchCount = 0;
+            doneCount = 0;
 
             //Копирование новых файлов
             cicValue = catalog.FilterAll(fsType.File, operationType.Add);
@@ -272,22 +271,22 @@ namespace Robosync
                         throw new InvalidOperationException("Syncronisation is stoped.");
                     }
 
-                    if (++t >= 1000)
+                    if (++batchCount >= 1000)
                     {
-                        kr += t;
-                        t = 0;
-                        tt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ss;
-                        ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        Logger.Debug($"Copied {kr} new files. Take {tt} sec.");
+                        doneCount += batchCount;
+                        batchCount = 0;
+                        batchSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - batchStart;
+                        batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        Logger.Debug($"Copied {doneCount} new files. Take {batchSeconds} sec.");
                     }
 
                 }
             }
 
-            ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            tt = 0;
-            t = 0;
-            kr = 0;
+            batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            batchSeconds = 0;
+            batchCount = 0;
+            doneCount = 0;
 
             // Changed files are overwritten in place, since SafeCopyFile always copies with
             // overwrite.
@@ -313,20 +312,16 @@ namespace Robosync
                         throw new InvalidOperationException("Syncronisation is stoped.");
                     }
 
-                    if (++t >= 1000)
+                    if (++batchCount >= 1000)
                     {
-                        kr += t;
-                        t = 0;
-                        tt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - ss;
-                        ss = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        Logger.Debug($"Copy {kr} changed files. Take {tt} sec.");
+                        doneCount += batchCount;
+                        batchCount = 0;
+                        batchSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - batchStart;
+                        batchStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        Logger.Debug($"Copy {doneCount} changed files. Take {batchSeconds} sec.");
                     }
                 }
             }                
-
-            // Same phase order as SyncDataIODevice but without batch timing logs, and without a
-            // file system check before copying.
-            cicValue = null;
 
             return SyncErrorsCount;
         }
@@ -347,6 +342,8 @@ namespace Robosync
 
             List<CatalogItem> cicValue = null;
 
+            // Same phase order as SyncDataIODevice but without batch timing logs, and without a
+            // file system check before copying.
             // Delete files first, then folders, then create folders, then copy, for the same
             // reasons as in SyncDataIODevice.
             cicValue = catalog.FilterAll(fsType.File, operationType.Delete);
