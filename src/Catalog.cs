@@ -162,9 +162,6 @@ namespace Robosync
             }
             else // Update
             {
-                this.length = 0;
-                this.tscreate = "0";
-                this.tschange = "0";
                 this.optype = operationType.No; // Do nothing, because catalog do not contain information about this file
             }
         }

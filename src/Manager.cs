@@ -117,8 +117,8 @@ namespace Robosync
             sizeReady = 0;
             sizeReadyPercent = 0;
             sizeAll = catalogItems.Sum(item => item.length);
-            int cFiles = catalogItems.Where(item => item.fstype == fsType.File).ToArray().Count();
-            int cFolders = catalogItems.Where(item => item.fstype == fsType.Directory).ToArray().Count();
+            int cFiles = catalogItems.Count(item => item.fstype == fsType.File);
+            int cFolders = catalogItems.Count(item => item.fstype == fsType.Directory);
             Logger.Info($"Amount files to restore {cFiles} files, folders {cFolders}. Overall size " + BytesToHumanFormat(sizeAll));
 
             // Detecting what to restore complete, start restoring
@@ -464,11 +464,11 @@ namespace Robosync
             if (b < 1024)
                 return $"{b}Bytes";
             if (b < 1048576)
-                return ((Decimal)b / (new Decimal(1024))).ToString("n2") + "KB";
+                return (b / 1024m).ToString("n2") + "KB";
             if (b < 1073741824)
-                return ((Decimal)b / (new Decimal(1048576))).ToString("n2") + "MB";
+                return (b / 1048576m).ToString("n2") + "MB";
 
-            return ((Decimal)b / (new Decimal(1073741824))).ToString("n2") + "GB";
+            return (b / 1073741824m).ToString("n2") + "GB";
         }
         static private Catalog OpenCatalog(string catalogPath, SyncTask task)
         {
@@ -529,7 +529,7 @@ namespace Robosync
             if (bytes < 1)
                 return;
             sizeReady += bytes;
-            float sizeNew = ((float)sizeReady / (float)sizeAll) * 100;
+            float sizeNew = (float)sizeReady / sizeAll * 100;
             // set just new if value changed
             if (sizeNew.ToString("n2") != sizeReadyPercent.ToString("n2"))
                 UpdateTaskStatus("Copy ready " + sizeNew.ToString("n2") + "%");
@@ -585,7 +585,7 @@ namespace Robosync
             wiTask.txDest.Text = "";
             wiTask.txXDir.Text = "";
             wiTask.txXFile.Text = "";
-            wiTask.cbLoglevel.SelectedIndex = 2;
+            wiTask.cbLoglevel.SelectedIndex = Logger.loglevelIndex["INFO"];
             wiTask.btSave.IsEnabled = false;
             wiTask.liSource.Items.Clear();
             

@@ -114,25 +114,25 @@ namespace Robosync
 					// A line is shown if any ticked level word occurs in it and it contains the
 					// text, ignoring case. An empty text matches everything, and a line with no
 					// level word is hidden.
-					if (logItem.Message.Contains("DEBUG") == true)
+					if (logItem.Message.Contains("DEBUG"))
 					{
 						if (cbDebug.IsChecked.Value && logItem.Message.ToLower().Contains(keyWord))
 							return true;
 					}
 
-					if (logItem.Message.Contains("INFO") == true)
+					if (logItem.Message.Contains("INFO"))
 					{
 						if (cbInfo.IsChecked.Value && logItem.Message.ToLower().Contains(keyWord))
 							return true;
 					}
 
-					if (logItem.Message.Contains("WARN") == true)
+					if (logItem.Message.Contains("WARN"))
 					{
 						if (cbWarn.IsChecked.Value && logItem.Message.ToLower().Contains(keyWord))
 							return true;
 					}
 
-					if (logItem.Message.Contains("ERROR") == true)
+					if (logItem.Message.Contains("ERROR"))
 					{
 						if (cbError.IsChecked.Value && logItem.Message.ToLower().Contains(keyWord))
 							return true;

@@ -162,7 +162,7 @@ namespace Robosync
 		{
 			System.Windows.Forms.FolderBrowserDialog folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog();
 
-			if (folderBrowserDialog.ShowDialog().ToString() == "OK")
+			if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
 				txDest.Text = folderBrowserDialog.SelectedPath;
 			}
@@ -185,7 +185,7 @@ namespace Robosync
 			if (txDest.Text.Length < 1)
 			{
 				var dialog = new System.Windows.Forms.FolderBrowserDialog();
-				if (dialog.ShowDialog().ToString() == "OK")
+				if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 				{
 					txDest.Text = dialog.SelectedPath;
 				}

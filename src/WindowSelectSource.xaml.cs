@@ -249,7 +249,7 @@ namespace Robosync {
                     {
                         // The phone prefix is what later marks a source as a device path; the
                         // device path follows the device name directly.
-                        fullPath = "MTP@" + mtp.DeviceName + path;
+                        fullPath = Catalog.MTP_PREFIX + mtp.DeviceName + path;
                     }
                     else
                     {
@@ -259,7 +259,7 @@ namespace Robosync {
                     // Check for mixed source types
                     if (liSources.Items.Count > 0)
                     {
-                        bool isFirstMTP = liSources.Items[0].ToString().StartsWith("MTP@");
+                        bool isFirstMTP = liSources.Items[0].ToString().StartsWith(Catalog.MTP_PREFIX);
                         if (isFirstMTP && !isPhoneMode)
                         {
                             MessageBox.Show("First source is on MTP-Device. All next sources should be on MTP-Device too!", "Wrong source");
@@ -285,7 +285,7 @@ namespace Robosync {
                 string fullPath;
                 if (isPhoneMode)
                 {
-                    fullPath = "MTP@" + mtp.DeviceName + selectedPaths[0];
+                    fullPath = Catalog.MTP_PREFIX + mtp.DeviceName + selectedPaths[0];
                 }
                 else
                 {

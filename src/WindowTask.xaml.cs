@@ -1,4 +1,3 @@
-using Robosync.Properties;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
@@ -41,7 +40,7 @@ namespace Robosync
         {
             var dlgFile = new System.Windows.Forms.FolderBrowserDialog();
 
-            if (dlgFile.ShowDialog().ToString() == "OK")
+            if (dlgFile.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 this.txDest.Text = dlgFile.SelectedPath;
             }
