@@ -703,10 +703,7 @@ namespace Robosync
                 Logger.Info("Save task ID " + task.ID.ToString());
             }
             // credentials for network share, for a new task as for a changed one
-            task.AuthUser = SecureTools.Encrypt(wiTask.txUsername.Text, WindowsIdentity.GetCurrent().User.ToString());
-            task.AuthPwd = SecureTools.Encrypt(wiTask.txPwd.Text, WindowsIdentity.GetCurrent().User.ToString());
-            task.AuthUserPlain = wiTask.txUsername.Text;
-            task.AuthPwdPlain = wiTask.txPwd.Text;
+            SetCredentials(task);
             SaveConfig();
             wiMain.grTasks.Items.Refresh();
             wiTask.Hide();
@@ -736,10 +733,7 @@ namespace Robosync
                 src, wiTask.txDest.Text,
                 ((bool)wiTask.rbModeBackup.IsChecked), wiTask.txXDir.Text, wiTask.txXFile.Text,
                 wiTask.cbLoglevel.Text);
-            newTask.AuthUser = SecureTools.Encrypt(wiTask.txUsername.Text, WindowsIdentity.GetCurrent().User.ToString());
-            newTask.AuthPwd = SecureTools.Encrypt(wiTask.txPwd.Text, WindowsIdentity.GetCurrent().User.ToString());
-            newTask.AuthUserPlain = wiTask.txUsername.Text;
-            newTask.AuthPwdPlain = wiTask.txPwd.Text;
+            SetCredentials(newTask);
 
             config.Task.Add(newTask);
             SaveTask();     // Save config, refresh Result-Last-Result-Status and mute window
@@ -748,6 +742,15 @@ namespace Robosync
             wiTask.Hide();
         }
         
+        /* take the network share credentials from the task window, stored encrypted for the current user */
+        static private void SetCredentials(SyncTask task)
+        {
+            task.AuthUser = SecureTools.Encrypt(wiTask.txUsername.Text, WindowsIdentity.GetCurrent().User.ToString());
+            task.AuthPwd = SecureTools.Encrypt(wiTask.txPwd.Text, WindowsIdentity.GetCurrent().User.ToString());
+            task.AuthUserPlain = wiTask.txUsername.Text;
+            task.AuthPwdPlain = wiTask.txPwd.Text;
+        }
+
         /* save the configuration by old configuration structure.
          * Older configuration is named configfile.bak
          */
